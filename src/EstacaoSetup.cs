@@ -62,18 +62,15 @@ internal static class EstacaoSetup
 
     private static int Instalar()
     {
-        string tempRoot = Path.GetTempPath();
         // The "N" format gives 32 hex digits with no hyphens, so each run gets its own folder.
-        string tempName = "SUPREME-" + Guid.NewGuid().ToString("N");
-        string tempDir = Path.Combine(tempRoot, tempName);
+        string tempDir = Path.Combine(Path.GetTempPath(), "SUPREME-" + Guid.NewGuid().ToString("N"));
 
         try
         {
             Directory.CreateDirectory(tempDir);
 
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string[] resources = assembly.GetManifestResourceNames();
-            foreach (string resource in resources)
+            foreach (string resource in assembly.GetManifestResourceNames())
             {
                 // A name such as "a\b.ps1" differs from its file name "b.ps1" and is rejected, so
                 // every file stays directly inside tempDir.
